@@ -136,13 +136,16 @@ namespace SolidWorks.Interop.sldworks
         {
             Loops = loops;
             foreach (var l in loops)
-                for (int i = 0; i < l.Count; i++)
+            {
+                double[][] p = l.Select(x => point(x.S)).ToArray();
+                for (int i = 0; i < p.Length; i++)
                 {
-                    double[] p = point(l[i].S), q = point(l[(i + 1) % l.Count].S);
-                    V = p;
+                    double[] a = p[i], b = p[(i + 1) % p.Length];
                     for (int k = 0; k < 3; k++)
-                        A[k] += (p[(k + 1) % 3] * q[(k + 2) % 3] - p[(k + 2) % 3] * q[(k + 1) % 3]) / 2;
+                        A[k] += (a[(k + 1) % 3] * b[(k + 2) % 3] - a[(k + 2) % 3] * b[(k + 1) % 3]) / 2;
                 }
+                if (p.Length > 0) V = p[0];
+            }
         }
 
         /// <summary>Null when every loop closes, else a fault per loop that doesn't.</summary>

@@ -26,8 +26,8 @@ public class SwCalTests
     static string RunCube(string from = "", string to = "")
     {
         string f = Path.GetTempFileName();
-        File.WriteAllText(f, from == "" ? File.ReadAllText(Dir + "cube.step")
-            : File.ReadAllText(Dir + "cube.step").Replace(from, to));
+        string cube = File.ReadAllText(Dir + "cube.step");
+        File.WriteAllText(f, from == "" ? cube : cube.Replace(from, to));
         var (code, err) = Run("SwCal.dll " + f);
         Assert.Equal(0, code);
         Assert.EndsWith("[cal] done\n", err);
