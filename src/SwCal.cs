@@ -40,8 +40,7 @@ internal class SwCal
 
         // The ON pass runs before the OFF pass, so the preference is always left OFF when the
         // program ends, whatever it was before.
-        bool[] toggles = new bool[] { true, false };
-        foreach (bool want in toggles)
+        foreach (bool want in new[] { true, false })
         {
             // A failed toggle is only logged and the load still runs, so that pass may reflect the
             // previous setting.
@@ -150,8 +149,7 @@ internal class SwCal
         // ourselves into mm for the report.
         try
         {
-            object mp = doc.Extension.CreateMassProperty2();
-            IMassProperty2 m = (IMassProperty2)mp;
+            IMassProperty2 m = (IMassProperty2)doc.Extension.CreateMassProperty2();
             // With system units the values are in m³ and m², so they are multiplied by 1e9 and
             // 1e6: 2e-6 m³ is reported as 2000 mm³.
             m.UseSystemUnits = true;
@@ -197,8 +195,7 @@ internal class SwCal
         Console.Error.WriteLine("[cal] -- import-related interop types --");
         try
         {
-            Type[] types = typeof(ISldWorks).Assembly.GetTypes();
-            foreach (Type t in types)
+            foreach (Type t in typeof(ISldWorks).Assembly.GetTypes())
             {
                 if (!(t.Name.Contains("Import") || t.Name.Contains("Step")
                     || t.Name.Contains("Interconnect"))) continue;
